@@ -27,6 +27,15 @@ namespace Pelridex.PoemsApp.EF
 
 		public DbSet<MetaData> KeyValues { get; set; }
 
+		/// <summary>
+		/// Every Guid, as a property and as a raw SQL parameter, is written in the one text form of GuidToStringConverter,
+		/// so map columns, keys and raw SQL compare equal in SQLite.
+		/// </summary>
+		protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+		{
+			configurationBuilder.Properties<Guid>().HaveConversion<GuidToStringConverter>();
+			configurationBuilder.DefaultTypeMapping<Guid>().HasConversion<GuidToStringConverter>();
+		}
 
 		protected override void OnModelCreating(ModelBuilder modelBuilder)
 		{
