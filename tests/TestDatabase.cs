@@ -13,10 +13,12 @@ namespace PoemsApp.Tests
 
         public TestDatabase()
         {
-            Options = new DbContextOptionsBuilder<PoemsContext>().UseSqlite($"Data Source={path}").Options;
+            Options = new DbContextOptionsBuilder<PoemsContext>().UseSqlite(ConnectionString).Options;
             using var context = NewContext();
             context.Database.EnsureCreated();
         }
+
+        public string ConnectionString => $"Data Source={path}";
 
         public DbContextOptions<PoemsContext> Options { get; }
 
