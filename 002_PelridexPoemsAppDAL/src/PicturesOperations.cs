@@ -58,7 +58,6 @@ namespace Pelridex.PoemsApp.DAL
             return context.Pictures.Select(p => new PicturePoemCount
             {
                 Id = p.Id,
-                Count = context.PictureMaps.Count(m => m.PictureId == p.Id),
                 PoemIds = context.PictureMaps.Where(m => m.PictureId == p.Id).Select(m => m.PoemId).ToArray(),
             }).ToArray();
         }

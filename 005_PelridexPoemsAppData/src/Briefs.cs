@@ -21,7 +21,7 @@ namespace Pelridex.PoemsApp.Data
     {
         public Guid Id { get; set; }
 
-        public int Count { get; set; }
+        public int Count => PoemIds.Length;
 
         public Guid[] PoemIds { get; set; } = [];
     }
