@@ -43,16 +43,16 @@ namespace PoemsApp.Tests
             using var db = new TestDatabase();
             Picture unreferenced = new(), unlinked = new(), staleLinked = new(), notGiven = new();
             db.Add(unreferenced, unlinked, staleLinked, notGiven);
-            var a = new Poem(Guid.NewGuid()) { Body = $"<img class=\"local\" src=\"api/files/file/{unlinked.Id}.png\"><img class=\"local\" src=\"api/files/file/{staleLinked.Id}.png\">" };
+            var a = new Poem(Guid.NewGuid()) { Body = $"<img class=\"local\" src=\"api/files/file/{unlinked.Id}.png\"><img class=\"local\" src=\"api/files/file/{staleLinked.Id}.png\"><img class=\"local\" src=\"api/files/file/{notGiven.Id}.png\">" };
             var b = new Poem(Guid.NewGuid()) { Body = "<p>no image</p>" };
             db.Add(a, b, new PoemPictureMap(a.Id, staleLinked.Id), new PoemPictureMap(b.Id, staleLinked.Id), new PoemPictureMap(a.Id, notGiven.Id));
 
             var count = await new PoemHtmlOperations(db.Options).AuditAndReconcile([unreferenced.Id, unlinked.Id, staleLinked.Id, Guid.NewGuid()]);
 
-            Assert.Equal(4, count);
+            Assert.Equal(3, count);
             using var context = db.NewContext();
             Assert.Equal(new[] { unlinked.Id, staleLinked.Id, notGiven.Id }.Order(), context.Pictures.Select(d => d.Id).ToArray().Order());
-            Assert.Equal(new[] { (a.Id, staleLinked.Id), (a.Id, unlinked.Id) }.Order(),
+            Assert.Equal(new[] { (a.Id, staleLinked.Id), (a.Id, unlinked.Id), (a.Id, notGiven.Id) }.Order(),
                 context.PictureMaps.ToArray().Select(d => (d.PoemId, d.PictureId)).Order());
         }
     }

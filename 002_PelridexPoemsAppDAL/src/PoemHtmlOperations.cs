@@ -211,8 +211,7 @@ namespace Pelridex.PoemsApp.DAL
             {
                 foreach (var registeredAssociation in registeredAssociations)
                 {
-                    // A picture absent from imageIds keeps its row, but all its poem links are
-                    // deleted in the else branch.
+                    // A picture absent from imageIds is not audited: its row and poem links stay.
                     if (actualPicDic.TryGetValue(registeredAssociation.Id, out PoemBrief[] foundInActual))
                     {
                         if (foundInActual.Length == 0)
@@ -242,10 +241,6 @@ namespace Pelridex.PoemsApp.DAL
                                 }
                             }
                         }
-                    }
-                    else
-                    {
-                        count += await context.Database.ExecuteSqlRawAsync("delete from poempicturemap where PictureId={0}", registeredAssociation.Id);
                     }
                 }
                 foreach (var imageId in imageIds)
