@@ -102,13 +102,14 @@ namespace PoemsApp.Tests
         }
 
         [Fact]
-        public async Task UploadFilesInZipReplacesContentByEntryName()
+        public async Task UploadFilesInZipReplacesContentByEntryNameAndSkipsFolders()
         {
             var picture = AddPicture();
             var zip = new MemoryStream();
             using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             {
-                using var entry = archive.CreateEntry($"{picture.Id}.png").Open();
+                archive.CreateEntry("pictures/");
+                using var entry = archive.CreateEntry($"pictures/{picture.Id}.png").Open();
                 entry.Write([5, 6]);
             }
 

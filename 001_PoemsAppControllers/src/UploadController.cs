@@ -112,6 +112,10 @@ namespace PoemsApp.Controllers
                     // loop through all the entries in the zip file
                     foreach (var entryInArchive in archive.Entries)
                     {
+                        // A folder entry has an empty name and no content.
+                        if (string.IsNullOrEmpty(entryInArchive.Name))
+                            continue;
+
                         // Find the file name without any extension (jpg, png, etc.)
                         var fileName = Path.GetFileNameWithoutExtension(entryInArchive.Name);
 
@@ -164,7 +168,7 @@ namespace PoemsApp.Controllers
             if (headerInfo.StartsWith("FFD8FFE")) //JPEG(jpeg, jpg)	FF D8 FF E0 00 10 4A 46 49 46 00 01	ÿØÿà..JFIF..
                 return "jpeg"; //note, this means many another subtypes!
 
-            if (headerInfo.StartsWith("49492A")) //Tag Image File(tif, tiff)	49 49 2A 00 or 4D 4D 00 2A
+            if (headerInfo.StartsWith("49492A") || headerInfo.StartsWith("4D4D002A")) //Tag Image File(tif, tiff)	49 49 2A 00 or 4D 4D 00 2A
                 return "tiff";
 
             if (headerInfo.StartsWith("424D")) //Windows Bitmap : Bitmap bmp BM 424D
