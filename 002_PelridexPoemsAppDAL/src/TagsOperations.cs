@@ -100,12 +100,8 @@ namespace Pelridex.PoemsApp.DAL
                 {
                     try
                     {
-                        // Stub entity holding only the key: EF issues a DELETE by Id without
-                        // loading the row first.
-                        var existing = new Tag { Id = id };
-                        context.Tags.Attach(existing);
-                        context.Tags.Remove(existing);
-                        var n1 = context.SaveChanges();
+                        // A DELETE by Id without loading the row first; 0 when no such tag.
+                        var n1 = context.Tags.Where(d => d.Id == id).ExecuteDelete();
                         // Link rows go through raw SQL, not the change tracker; the shared
                         // transaction means a failure here rolls back the tag removal as well.
                         var n2 = context.Database.ExecuteSqlRaw("delete from poemTagMap where TagId={0}", id);
