@@ -82,8 +82,7 @@ namespace Pelridex.PoemsApp.DAL
                     foreach (var node in nodes)
                     {
                         var imgElement = CreateLocalImgElement(imageId, suffix, description);
-                        var p = node.ParentNode;
-                        p.ReplaceChild(imgElement, node);
+                        node.ParentNode.ReplaceChild(imgElement, node);
                     }
                 }
 
@@ -142,8 +141,7 @@ namespace Pelridex.PoemsApp.DAL
                     list.AddRange(urls.Select(url => new KeyValuePair<string, Guid>(url, poem.Id)));
                 }
             }
-            var dic = list.GroupBy(d => d.Key, v => v.Value).ToArray().ToDictionary(d => d.Key, v => v.ToArray());
-            return dic;
+            return list.GroupBy(d => d.Key, v => v.Value).ToArray().ToDictionary(d => d.Key, v => v.ToArray());
         }
 
         static string GetPlainText(Poem p)
@@ -232,8 +230,7 @@ namespace Pelridex.PoemsApp.DAL
                         {
                             // Otherwise only stale links are removed; a poem that references the
                             // picture but has no link row gets no new link here.
-                            var poemsInAssociation = registeredAssociation.PoemIds;
-                            foreach (var poemId in poemsInAssociation)
+                            foreach (var poemId in registeredAssociation.PoemIds)
                             {
                                 if (!foundInActual.Any(d => d.Id == poemId))
                                 {

@@ -41,8 +41,6 @@ namespace PoemsApp.Controllers
             if (files.Count == 0)
                 throw new ArgumentException("No file.");
 
-            var byteCount = files.Sum(f => f.Length);
-
             var file = files[0];
             if (file.Length > 0)
             {
