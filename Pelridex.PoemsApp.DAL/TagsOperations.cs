@@ -168,7 +168,7 @@ namespace Pelridex.PoemsApp.DAL
                 var grouped = context.TagMaps.Join(context.Poems, m => m.PoemId, p => p.Id, (m, p) => new { m, p }).GroupBy(h => h.m.TagId, h => h.m);
                 // Tags without any linked poem are absent from the result rather than listed with
                 // zero.
-                return grouped.Select(grouped => new TagPoemCount { Id = grouped.Key, Count = grouped.Count() }).ToArray();
+                return grouped.Select(group => new TagPoemCount { Id = group.Key, Count = group.Count() }).ToArray();
             }
         }
 
